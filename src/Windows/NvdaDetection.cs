@@ -1,0 +1,51 @@
+using System;
+using System.Linq;
+
+namespace ZalnoNo.Windows;
+
+/// <summary>
+/// Shared identification of NVDA, so every caller answers "is NVDA active?" the same way and a
+/// new NVDA executable variant is taught to the detector once.
+/// </summary>
+internal static partial class NvdaDetection
+{
+    public static readonly string[] ProgramNames = { "nvda", "nvda_uiAccess", "nvda_noUIAccess" };
+    private static readonly TimeSpan DeepScanInterval = TimeSpan.FromSeconds(10);
+    private static readonly object Gate = new();
+    private static DateTimeOffset _lastDeepScan = DateTimeOffset.MinValue;
+    private static string? _deepScanPath;
+
+    public static bool IsNvdaProgramName(string? name)
+    {
+        if (string.IsNullOrWhiteSpace(name))
+            return false;
+        var bare = System.IO.Path.GetFileNameWithoutExtension(name.Trim().Replace('\\', '/'));
+        return ProgramNames.Any(known =>
+            string.Equals(known, bare, StringComparison.OrdinalIgnoreCase));
+    }
+
+    public static bool IsNvdaProductName(string? productName) =>
+        string.Equals(productName?.Trim(), "NVDA", StringComparison.OrdinalIgnoreCase);
+
+    /// <summary>
+    /// Whether NVDA's add-on is connected or a running NVDA process is found.
+    /// </summary>
+    public static bool IsRunning(NvdaAddonBridge? addon = null)
+    {
+        if (addon?.IsConnected == true)
+            return true;
+        return RunningProcessPath() != null;
+    }
+
+    private static string? SafePath(System.Diagnostics.Process process)
+    {
+        try
+        {
+            return process.MainModule?.FileName;
+        }
+        catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or InvalidOperationException or NotSupportedException)
+        {
+            return null;
+        }
+    }
+}
