@@ -281,3 +281,10 @@ public sealed class VaultDpapi : IVaultKeyProtector
     public byte[] Unprotect(byte[] data) =>
         System.Security.Cryptography.ProtectedData.Unprotect(data, Entropy, System.Security.Cryptography.DataProtectionScope.CurrentUser);
 }
+
+// Keeps this device's vault key secret at rest; DPAPI in the program, anything in a test.
+public interface IVaultKeyProtector
+{
+    byte[] Protect(byte[] data);
+    byte[] Unprotect(byte[] data);
+}

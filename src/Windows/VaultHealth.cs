@@ -53,3 +53,9 @@ public sealed class VaultHealthNetwork : IVaultHealthNetwork
         catch { return false; }
     }
 }
+
+public interface IVaultHealthNetwork
+{
+    Task<bool> SiteReachable(string host, CancellationToken cancel);
+    Task<bool> PasswordBreached(string prefix, string suffix, CancellationToken cancel);
+}

@@ -93,7 +93,7 @@ public sealed partial class BrowserWindow : Window
         buttons.Items.Add(Button("Forward", "Go forward (Alt+Right)", (_, _) => GoForward()));
         buttons.Items.Add(Button("Reload", "Reload this page (Ctrl+R)", (_, _) => Reload()));
         buttons.Items.Add(Button("Home", "Open the personal homepage (Alt+Home)", (_, _) => AddHomepage()));
-        buttons.Items.Add(Button("New tab", "Open a new browser tab (Ctrl+T)", (_, _) => AddWebTab(null, activate: true)));
+        buttons.Items.Add(Button("New tab", "Open a new browser tab (Ctrl+T)", (_, _) => AddWebTab(null, focusContent: true)));
         buttons.Items.Add(Button("New private window", "Open a private browser window (Ctrl+Shift+N)", (_, _) => OpenPrivateWindow()));
         buttons.Items.Add(Button("Find", "Find text on this page (Ctrl+F)", (_, _) => ShowFindInPage()));
         buttons.Items.Add(Button("Reader mode", "Read the main article without page clutter (Ctrl+Shift+R)", async (_, _) => await ShowReaderModeAsync()));
@@ -118,6 +118,8 @@ public sealed partial class BrowserWindow : Window
         DockPanel.SetDock(buttons, Dock.Left); bar.Children.Add(buttons); bar.Children.Add(_address);
         return bar;
     }
+
+    static Button Button(string text, RoutedEventHandler action) => Button(text, text, action);
 
     static Button Button(string text, string help, RoutedEventHandler action)
     {

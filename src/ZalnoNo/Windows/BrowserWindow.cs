@@ -10,51 +10,7 @@ using System.Windows.Input;
 namespace ZalnoNo.Windows;
 
 public sealed partial class BrowserWindow : Window {
-    private void ShowSitePermissions() {
-        if (!Uri.TryCreate(ActiveBrowser()?.CoreWebView2?.Source, UriKind.Absolute, out var uri)
-            || uri.Scheme is not ("http" or "https")) {
-            SetStatus("Open a web page before reviewing its site permissions."); return;
-        }
-        var origin = uri.GetLeftPart(UriPartial.Authority);
-        var dialog = DismissibleDialog("Site permissions — " + uri.Host, 620, 430);
-        var root = new DockPanel { Margin = new Thickness(12) };
-        var autofill = new CheckBox {
-            Content = "Allow saved login fill for this site",
-            Margin = new Thickness(0, 0, 0, 8)
-        };
-        AutomationProperties.SetName(autofill, "Allow saved login fill for " + uri.Host);
-        AutomationProperties.SetHelpText(autofill, "When checked, ZalnoNo may fill a selected Vault login after you confirm. It never fills or submits a login automatically.");
-        autofill.IsChecked = FindOrCreateSiteRule(origin, false)?.AllowAutofill ?? true;
-        var list = new ListBox();
-        AutomationProperties.SetName(list, "Site permissions for " + uri.Host);
-        var actions = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 8) };
-        RoutedEventHandler removeSelected = (_, _) => {
-            if (list.SelectedItem is not KeyValuePair<string, string> selected || _document.Vault?.Open != true) return;
-            var rules = VaultStore.CurrentSiteRules(_document); var rule = rules.FirstOrDefault(rule => string.Equals(rule.Origin, origin, StringComparison.Ordinal));
-            if (rule != null) rules.Remove(rule);
-            if (rules.Count > 0 || autofill.IsChecked != false) {
-                VaultStore.EnsureSiteRule(_document, origin).AllowAutofill = autofill.IsChecked != false;
-            }
-            SaveDocument(); list.Items.Remove(selected); SetStatus("Removed site permission " + selected.Key + ".");
-        };
-        actions.Children.Add(Button("_Remove selected", "Remove the selected saved permission so the site asks again", removeSelected));
-        actions.Children.Add(Button("_Clear site permissions", "Remove every saved permission for this site", (_, _) => {
-            if (_document.Vault?.Open != true) return;
-            var rules = VaultStore.CurrentSiteRules(_document); var rule = rules.FirstOrDefault(rule => string.Equals(rule.Origin, origin, StringComparison.Ordinal));
-            if (rule != null) rules.Remove(rule); SaveDocument(); list.Items.Clear(); SetStatus("Reset site permissions for " + uri.Host + ".");
-        }));
-        actions.Children.Add(Button("Save auto_fill choice", "Save whether ZalnoNo may fill a selected Vault login for this site", (_, _) => {
-            if (_document.Vault?.Open != true) return;
-            VaultStore.EnsureSiteRule(_document, origin).AllowAutofill = autofill.IsChecked != false; SaveDocument(); SetStatus((autofill.IsChecked != false ? "Automatic Vault fill choice saved for " : "Automatic Vault fill blocked for ") + uri.Host + ".");
-        }));
-        DockPanel.SetDock(actions, Dock.Top);
-        root.Children.Add(actions);
-        root.Children.Add(list);
-        dialog.Content = root; DockPanel.SetDock(autofill, Dock.Top); root.Children.Insert(1, autofill);
-        list.KeyDown += (_, e) => { if (e.Key == System.Windows.Input.Key.Delete) { removeSelected(list, new RoutedEventArgs()); e.Handled = true; } };
-        dialog.Loaded += (_, _) => { foreach (var item in VaultStore.CurrentSiteRules(_document).Where(rule => string.Equals(rule.Origin, origin, StringComparison.Ordinal)).SelectMany(rule => rule.Permissions)) list.Items.Add(item); if (HighContrastEnabled) ApplyHighContrast(dialog, _document); };
-        dialog.ShowDialog();
-    }
+    private void ShowSitePermissions() => throw new NotImplementedException(); // SKELETON
 
     private static string PermissionLabel(string kind) => kind switch {
         "Geolocation" => "location",
@@ -67,82 +23,7 @@ public sealed partial class BrowserWindow : Window {
         _ => string.Concat(kind.Select((character, index) => index > 0 && char.IsUpper(character) ? " " + char.ToLowerInvariant(character) : char.ToLowerInvariant(character).ToString())),
     };
 
-    private void ShowPasswords() {
-        if (_isPrivate) { SetStatus("Vault passwords are unavailable in a private window."); return; }
-        if (_main.VaultStatus != "ready") { SetStatus("Unlock the ZalnoNo Vault before using saved passwords."); return; }
-        var core = ActiveBrowser()?.CoreWebView2;
-        if (core == null || !TryCurrentOrigin(core, out var origin, out var host)) { SetStatus("Open a web page before choosing a saved password."); return; }
-        var priorFocus = Keyboard.FocusedElement;
-        var dialog = DismissibleDialog("Saved passwords — " + host, 720, 500);
-        var panel = new DockPanel { Margin = new Thickness(12) };
-        var logins = new ListBox();
-        AutomationProperties.SetName(logins, "Saved Vault logins for " + host);
-        AutomationProperties.SetHelpText(logins, "Choose a login. Password values are never shown here. Fill always asks for confirmation and never submits the form.");
-        var filled = false;
-        async void Fill() {
-            if (logins.SelectedItem is not BrowserSavedLogin login) { SetStatus("Choose a saved password first."); return; }
-            if (!ConfirmPasswordFill(dialog, host, core.Source.StartsWith("http://", StringComparison.OrdinalIgnoreCase))) { SetStatus("Password fill cancelled; no saved login was used."); return; }
-            if (!TryCurrentOrigin(core, out var currentOrigin, out _) || !string.Equals(currentOrigin, origin, StringComparison.OrdinalIgnoreCase)) {
-                SetStatus("The page changed before the login could be filled. Review the Vault entry and try again on the site's login page.");
-                return;
-            }
-            if (_document.Vault?.Open != true) { SetStatus("The Vault is locked. No login was filled."); return; }
-            var password = await _main.DecryptVaultTextAsync(login.PasswordEncrypted);
-            if (password == null) { SetStatus("That saved password could not be read from the Vault."); return; }
-            try {
-                var status = await FillLoginAsync(core, login.Username, password, origin);
-                if (status == "no-password") { SetStatus("This page does not have a username and password form. Check the address before using a saved login."); return; }
-                if (status == "no-username") { SetStatus("Found a password field, but not its username. Fill it manually using the Vault preview; logins were not submitted."); return; }
-                if (status == "origin-changed") { SetStatus("The page changed before the login could be filled; no Vault password was written."); return; }
-                filled = true; dialog.Close();
-                SetStatus("Filled the username and password on the current page. They were not submitted.");
-            } catch { SetStatus("This page does not have a username and password form. Check the address before using a saved login."); }
-        }
-        void Add() {
-            if (_document.Vault?.Open != true) { SetStatus("Unlock the Vault before saving a site login."); return; }
-            // Save a Vault login reference, never the plaintext typed into a page or its form.
-            var login = VaultStore.CurrentLogins(_document).FirstOrDefault(login => !login.SiteRestricted && login.SiteFilter is { } site && SavedSiteMatchesOrigin(site, origin));
-            if (login == null) {
-                SetStatus("No saved login is restricted to this site. Use Vault editor › New entry, include this site, then return here.");
-                return;
-            }
-            var references = VaultStore.CurrentSiteRules(_document).First(rule => rule.Origin == origin).SavedLoginIds;
-            if (references.Contains(login.Id)) { SetStatus("That Vault login is already saved for this site."); return; }
-            references.Add(login.Id); SaveDocument();
-            logins.Items.Add(login);
-            SetStatus("Saved a Vault login reference for " + host + ".");
-        }
-        void Remove() {
-            if (logins.SelectedItem is not BrowserSavedLogin login) { SetStatus("Choose a saved password to remove."); return; }
-            if (!login.SiteRestricted) {
-                if (new Prompt("Remove account record", "This is the account record called " + login.Label + ". It is not only attached to " + host + ".", "Password value is never shown; enter NO to keep it", "Remove account record", (_, text) => text.Trim().Equals("NO", StringComparison.OrdinalIgnoreCase)) { Owner = dialog }.ShowDialog() != true) { SetStatus("Account record kept."); return; }
-                _document.Logins.Remove(login);
-                foreach (var rule in VaultStore.CurrentSiteRules(_document)) rule.SavedLoginIds.Remove(login.Id);
-            } else VaultStore.CurrentSiteRules(_document).First(rule => rule.Origin == origin).SavedLoginIds.Remove(login.Id);
-            SaveDocument();
-            logins.Items.Remove(login); SetStatus("Removed the saved password reference from " + host + ".");
-        }
-
-        var actions = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 8) };
-        actions.Children.Add(Button("_Fill selected", "Fill the selected saved login after confirmation; ZalnoNo does not submit the form", (_, _) => Fill()));
-        actions.Children.Add(Button("_Save for this site", "Save a reference to the selected Vault login for this exact site", (_, _) => Add()));
-        actions.Children.Add(Button("_Remove from site", "Remove the selected saved-login reference from this site", (_, _) => Remove()));
-        actions.Children.Add(Button("_Close", "Close saved passwords", (_, _) => dialog.Close()));
-        DockPanel.SetDock(actions, Dock.Top);
-        panel.Children.Add(actions);
-        panel.Children.Add(logins);
-        dialog.Content = panel;
-        logins.MouseDoubleClick += (_, _) => Fill();
-        logins.KeyDown += (_, e) => { if (e.Key == System.Windows.Input.Key.Enter) Fill(); else if (e.Key == System.Windows.Input.Key.Delete) Remove(); };
-        dialog.Loaded += (_, _) => { if (HighContrastEnabled) ApplyHighContrast(dialog, _document); foreach (var login in VaultStore.CurrentLogins(_document).Where(login => login.SiteRestricted && login.SiteFilter is { } site && SavedSiteMatchesOrigin(site, origin))) logins.Items.Add(login); };
-        dialog.Closed += async (_, _) => {
-            if (!filled) {
-                if (priorFocus is UIElement element) element.Focus();
-                await core.ExecuteScriptAsync("document.querySelectorAll('[data-zalnono-vault-password]').forEach(input => {input.value='';input.removeAttribute('data-zalnono-vault-password');});");
-            }
-        };
-        dialog.ShowDialog();
-    }
+    private void ShowPasswords() => throw new NotImplementedException(); // SKELETON
 
     private static bool SavedSiteMatchesOrigin(string site, string origin) {
         static string Host(Uri uri) { var host = uri.Host.TrimEnd('.').ToLowerInvariant(); return host.StartsWith("www.", StringComparison.Ordinal) ? host[4..] : host; }
@@ -224,24 +105,6 @@ public sealed partial class BrowserWindow : Window {
         operation.BytesReceivedChanged += (_, _) => record.Refresh();
         record.Refresh();
         SetStatus($"Download started: {record.Name}. Destination: {record.Path}. Open Downloads with Ctrl+J to review or cancel it.");
-    }
-
-    private void ShowDownloads() {
-        var dialog = DismissibleDialog("ZalnoNo Browser downloads", 760, 470); var panel = new DockPanel { Margin = new Thickness(12) };
-        var list = new ListBox();
-        AutomationProperties.SetName(list, "Browser downloads");
-        var actions = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 8) };
-        RoutedEventHandler refresh = (_, _) => { _downloads.ForEach(download => download.Refresh()); list.Items.Refresh(); };
-        RoutedEventHandler cancel = (_, _) => { if (list.SelectedItem is BrowserDownload download) { download.Cancel(); list.Items.Refresh(); SetStatus("Cancel requested for " + download.Name + "."); } };
-        actions.Children.Add(Button("_Refresh", "Refresh download status", refresh));
-        actions.Children.Add(Button("_Cancel download", "Cancel the selected active download", cancel));
-        DockPanel.SetDock(actions, Dock.Top);
-        panel.Children.Add(actions);
-        panel.Children.Add(list);
-        dialog.Content = panel;
-        list.KeyDown += (_, e) => { if (e.Key == System.Windows.Input.Key.Enter) refresh(list, new RoutedEventArgs()); else if (e.Key == System.Windows.Input.Key.Delete) cancel(list, new RoutedEventArgs()); };
-        dialog.Loaded += (_, _) => { _downloads.ForEach(download => download.Refresh()); _downloads.ForEach(download => list.Items.Add(download)); if (HighContrastEnabled) ApplyHighContrast(dialog, _document); };
-        dialog.ShowDialog();
     }
 
     private void ChangeZoom(double amount) {

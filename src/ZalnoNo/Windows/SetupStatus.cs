@@ -1,0 +1,10 @@
+namespace ZalnoNo.Windows;
+
+/// <summary>Where one setup checklist item stands.</summary>
+public enum SetupStatus
+{
+    Missing,
+    Done,
+    Skipped,
+    NotNeeded,
+}
