@@ -48,4 +48,52 @@ internal static partial class NvdaDetection
             return null;
         }
     }
+
+    /// <summary>
+    /// Where a running NVDA's program lives: a process under one of NVDA's program names, or, looked
+    /// for at most every <see cref="DeepScanInterval"/>, one whose program calls itself NVDA (a renamed
+    /// copy). The name stands in for the path when that can't be read. Null when NVDA isn't running.
+    /// </summary>
+    private static string? RunningProcessPath()
+    {
+        foreach (var name in ProgramNames)
+        {
+            var processes = System.Diagnostics.Process.GetProcessesByName(name);
+            try
+            {
+                if (processes.Length > 0)
+                    return SafePath(processes[0]) ?? processes[0].ProcessName;
+            }
+            finally
+            {
+                foreach (var process in processes) process.Dispose();
+            }
+        }
+
+        lock (Gate)
+        {
+            var now = DateTimeOffset.UtcNow;
+            if (now - _lastDeepScan < DeepScanInterval)
+                return _deepScanPath;
+            _lastDeepScan = now;
+            _deepScanPath = null;
+            foreach (var process in System.Diagnostics.Process.GetProcesses())
+            {
+                using (process)
+                {
+                    if (_deepScanPath != null || SafePath(process) is not { } path)
+                        continue;
+                    try
+                    {
+                        if (IsNvdaProductName(System.Diagnostics.FileVersionInfo.GetVersionInfo(path).ProductName))
+                            _deepScanPath = path;
+                    }
+                    catch (System.IO.IOException)
+                    {
+                    }
+                }
+            }
+            return _deepScanPath;
+        }
+    }
 }
