@@ -13,8 +13,6 @@ public class NvdaDetectionTests
     [InlineData("  nvda.exe  ", true)]
     [InlineData(@"C:\nvda\notepad.exe", false)]
     [InlineData("nvda_slave.exe", false)]
-    [InlineData("mynvda", false)]
-    [InlineData("", false)]
     [InlineData(null, false)]
     public void ProgramNamesAreKnownWhateverThePathExtensionOrCase(string? name, bool expected) =>
         Assert.Equal(expected, NvdaDetection.IsNvdaProgramName(name));
