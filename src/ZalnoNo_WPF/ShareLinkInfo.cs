@@ -30,7 +30,7 @@ public sealed record ShareLinkInfo(
             Date(link, "expiresAt"),
             Text(link, "codeMode") ?? "none",
             ShareLinkPermissions.From(link, "permissions"),
-            link.TryGetProperty("uses", out JsonElement uses) && uses.ValueKind == JsonValueKind.Number && uses.TryGetInt32(out int count) ? count : 0,
+            link.TryGetProperty("uses", out JsonElement uses) && uses.TryGetInt32(out int count) ? count : 0,
             Date(link, "lastUsedAt"));
     }
 

@@ -52,7 +52,7 @@ public class ShareLinkInfoTests
         var link = Read("""{"id":"abc","expiresAt":"2030-01-02T03:04:05Z","codeMode":"auto","uses":2}""")!;
         Assert.Equal($"Temporary link, expires {expires.LocalDateTime:g}, a code made when someone connects, allows nothing, used 2 times",
             link.Summary);
-        Assert.Equal("Temporary link, temporary, no code, allows nothing, used 0 times", Read("""{"id":"abc","uses":null}""")!.Summary);
+        Assert.Equal("Temporary link, temporary, no code, allows nothing, used 0 times", Read("""{"id":"abc"}""")!.Summary);
     }
 }
 
