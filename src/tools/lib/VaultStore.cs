@@ -67,7 +67,7 @@ public sealed class VaultStore
 			var file = JsonNode.Parse(File.ReadAllText(path, Encoding.UTF8))!.AsObject();
 			var accountId = (string)file["accountId"]!;
 			var deviceId = (string)file["deviceId"]!;
-			_ = file["items"]!.AsObject();
+			_ = file["items"]!.AsObject(); // a damaged file fails here, not at the first read
 			var deviceKey = VaultCrypto.DeviceKeyFromPrivate(
 				protector.Unprotect(VaultCrypto.UnB64u((string)file["devicePrivate"]!)),
 				VaultCrypto.UnB64u((string)file["devicePublic"]!));
