@@ -104,7 +104,7 @@ public sealed class RelayServer : IAsyncDisposable
         var client = new Client(await http.WebSockets.AcceptWebSocketAsync());
         try
         {
-            while (await Receive(client.Socket, _app.Lifetime.ApplicationStopping) is { } text)
+            while (await Receive(client, _app.Lifetime.ApplicationStopping) is { } text)
             {
                 JsonObject? message = null;
                 try { message = JsonNode.Parse(text) as JsonObject; } catch (JsonException) { }
@@ -116,8 +116,9 @@ public sealed class RelayServer : IAsyncDisposable
         finally { Gone(client); }
     }
 
-    private static async Task<string?> Receive(WebSocket socket, CancellationToken stopping)
+    private static async Task<string?> Receive(Client client, CancellationToken stopping)
     {
+        var socket = client.Socket;
         var buffer = new byte[16 * 1024];
         using var text = new MemoryStream();
         while (true)
@@ -125,7 +126,9 @@ public sealed class RelayServer : IAsyncDisposable
             var result = await socket.ReceiveAsync(buffer, stopping);
             if (result.MessageType == WebSocketMessageType.Close)
             {
-                await socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None);
+                await client.Sending.WaitAsync();
+                try { await socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None); }
+                finally { client.Sending.Release(); }
                 return null;
             }
             text.Write(buffer, 0, result.Count);
