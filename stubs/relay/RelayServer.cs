@@ -395,11 +395,13 @@ public sealed class RelayServer : IAsyncDisposable
     private static bool Expired(Link link) =>
         link.ExpiresAt is { } at && at <= DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
 
+    // No `url`: this stand-in has no https address, so the program uses SupportServer.PublicLinkUrl(id),
+    // which is the public page served here.
     private JsonObject Describe(Link link)
     {
         var o = new JsonObject
         {
-            ["id"] = link.Id, ["url"] = HttpBase + "/api/v2/links/" + link.Id + "/public",
+            ["id"] = link.Id,
             ["permanent"] = link.Permanent, ["codeMode"] = link.CodeMode,
             ["permissions"] = link.Permissions.DeepClone(), ["uses"] = link.Uses,
         };
