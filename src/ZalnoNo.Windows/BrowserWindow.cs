@@ -18,6 +18,19 @@ namespace ZalnoNo.Windows;
 
 public sealed partial class BrowserWindow : Window
 {
+    private const string BrowserShortcuts = "Shortcuts: F6 cycles browser controls, tabs, and page content; Ctrl+Alt+M skips to homepage content; Ctrl+L address; Ctrl+T new tab; Ctrl+W close tab; Ctrl+Shift+T reopen closed tab; Ctrl+F find; Ctrl+Shift+R reader mode; Ctrl+D bookmark; Ctrl+Shift+L reading list; Ctrl+H history; Ctrl+J downloads; Ctrl+P print; Ctrl+Plus, Ctrl+Minus, and Ctrl+0 zoom; Ctrl+Shift+N private window; Ctrl+Shift+P profiles; Ctrl+Shift+K passwords; Ctrl+R reload; Alt+Left back; Alt+Right forward; Alt+Home home.";
+
+    private static readonly Dictionary<string, string> HomepageSectionLabels = new(StringComparer.Ordinal)
+    {
+        ["getting-started"] = "Getting started",
+        ["devices"] = "Your devices",
+        ["services"] = "Your services",
+        ["privacy"] = "Privacy and connections",
+        ["browse"] = "Browse and search",
+        ["saved-sites"] = "Your saved sites",
+        ["help"] = "Help and updates"
+    };
+
     private UIElement BuildHomepage()
     {
         _homepageConnectButtons.Clear();
@@ -99,23 +112,14 @@ public sealed partial class BrowserWindow : Window
             },
             ["help"] = section =>
             {
-                AddText(section, "Shortcuts: F6 cycles browser controls, tabs, and page content; Ctrl+Alt+M skips to homepage content; Ctrl+L address; Ctrl+T new tab; Ctrl+W close tab; Ctrl+Shift+T reopen closed tab; Ctrl+F find; Ctrl+Shift+R reader mode; Ctrl+D bookmark; Ctrl+Shift+L reading list; Ctrl+H history; Ctrl+J downloads; Ctrl+P print; Ctrl+Plus, Ctrl+Minus, and Ctrl+0 zoom; Ctrl+Shift+N private window; Ctrl+Shift+P profiles; Ctrl+Shift+K passwords; Ctrl+R reload; Alt+Left back; Alt+Right forward; Alt+Home home.");
-                section.Children.Add(Button("_Customize homepage", "Show, hide, and reorder homepage sections", (_, _) => CustomizeHomepage()));
+                AddText(section, BrowserShortcuts);
+                section.Children.Add(Button("_Customize homepage", "Show, hide, and reorder homepage sections", (_, _) => ShowHomepageSections()));
                 section.Children.Add(Button("Browser _Help", "Read ZalnoNo Browser help and shortcuts", (_, _) => ShowBrowserHelp()));
                 section.Children.Add(Button("_What's New", "Read the latest ZalnoNo release notes", (_, _) => _main.ShowBrowserWhatsNew()));
                 section.Children.Add(Button("_Support", "Open ZalnoNo support", (_, _) => AddWebTab("https://vendor.example")));
             }
         };
-        var labels = new Dictionary<string, string>(StringComparer.Ordinal)
-        {
-            ["getting-started"] = "Getting started",
-            ["devices"] = "Your devices",
-            ["services"] = "Your services",
-            ["privacy"] = "Privacy and connections",
-            ["browse"] = "Browse and search",
-            ["saved-sites"] = "Your saved sites",
-            ["help"] = "Help and updates"
-        };
+        var labels = HomepageSectionLabels;
         foreach (var identifier in _document.Homepage.OrderedSections)
         {
             if (_document.Homepage.HiddenSections.Contains(identifier, StringComparer.Ordinal)) continue;
@@ -342,5 +346,77 @@ public sealed partial class BrowserWindow : Window
         _document.Bookmarks.RemoveAll(bookmark => string.Equals(bookmark.Url, url, StringComparison.OrdinalIgnoreCase));
         _document.Bookmarks.Add(new BrowserBookmark { Title = string.IsNullOrWhiteSpace(core.DocumentTitle) ? url : core.DocumentTitle, Url = url, Position = _document.Bookmarks.Count, IsFavorite = true });
         if (SaveDocument()) SetStatus("Bookmark saved to the ZalnoNo Vault.");
+    }
+
+    private void RefreshHomepage()
+    {
+        foreach (TabItem tab in _tabs.Items.OfType<TabItem>())
+            if (Equals(tab.Tag, "home")) tab.Content = BuildHomepage();
+    }
+
+    private static string HomepageSectionTitle(string id) => HomepageSectionLabels.TryGetValue(id, out var title) ? title : id;
+
+    private void ShowBrowserHelp()
+    {
+        var dialog = DismissibleDialog("ZalnoNo Browser help", 760, 600);
+        var page = new StackPanel { Margin = new Thickness(16) };
+        AddHeading(page, "ZalnoNo Browser help", 22, "ZalnoNo Browser help", AutomationHeadingLevel.Level1);
+        void Topic(string heading, string text) { AddHeading(page, heading, 18, heading, AutomationHeadingLevel.Level2); AddText(page, text); }
+        Topic("Getting around", "Type a web address or search terms in the address box and press Enter. F6 moves between the browser controls, the tabs and the page. The Home tab gathers your devices, services, saved sites and help; Customize homepage shows, hides and reorders its sections.");
+        Topic("Keyboard shortcuts", BrowserShortcuts);
+        Topic("Saved sites and your Vault", "Bookmarks, favourites, the reading list, history, tab groups, open tabs and browser profiles are kept in your ZalnoNo Vault once it is set up and unlocked. Import browser data adds the bookmarks and folders from an HTML bookmarks file exported by another browser. A private window keeps none of this: its browsing data is erased when it closes.");
+        Topic("Passwords", "Passwords lists the Vault logins for the current site. ZalnoNo asks before it fills one, checks that the page has not changed, and never submits the form.");
+        Topic("Privacy and site permissions", "Tracker and pop-up blocking are on by default; change them in Privacy. When a site asks for your location, camera, microphone or another permission, ZalnoNo asks you and remembers the answer for that site. Site permissions removes a saved answer so the site asks again.");
+        var help = new ScrollViewer { Content = page, VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Focusable = true };
+        AutomationProperties.SetName(help, "Browser help and shortcuts");
+        dialog.Content = help;
+        dialog.Loaded += (_, _) => { if (HighContrastEnabled) ApplyHighContrast(dialog, _document); help.Focus(); };
+        dialog.ShowDialog();
+    }
+
+    private List<string> CurrentTabUrls() =>
+        _tabs.Items.OfType<TabItem>().Select(tab => (tab.Tag as WebView2)?.CoreWebView2?.Source)
+            .Where(url => Uri.TryCreate(url, UriKind.Absolute, out var uri) && uri.Scheme is ("http" or "https")).Select(url => url!).ToList();
+
+    private void CloseCurrentTab()
+    {
+        if (_tabs.SelectedItem is not TabItem { Tag: WebView2 browser } tab) { SetStatus("Select a web page tab to close it."); return; }
+        var url = browser.CoreWebView2?.Source;
+        if (Uri.TryCreate(url, UriKind.Absolute, out var uri) && uri.Scheme is ("http" or "https"))
+        {
+            var closed = _document.Session.RecentlyClosedTabUrls;
+            closed.Add(url!);
+            if (closed.Count > 50) closed.RemoveRange(0, closed.Count - 50);
+        }
+        _tabs.Items.Remove(tab);
+        DisposeBrowser(browser);
+        SaveSession();
+        SetStatus($"Closed tab {tab.Header}.");
+    }
+
+    private void ReopenClosedTab()
+    {
+        var closed = _document.Session.RecentlyClosedTabUrls;
+        if (closed.Count == 0) { SetStatus("No recently closed tabs to reopen."); return; }
+        var url = closed[^1];
+        closed.RemoveAt(closed.Count - 1);
+        AddWebTab(url);
+        SetStatus("Reopened " + url + ".");
+    }
+
+    private void HandlePopupRequest(CoreWebView2NewWindowRequestedEventArgs args)
+    {
+        args.Handled = true;
+        // The site is the page the request came from, not a frame inside it.
+        var frame = args.OriginalSourceFrameInfo;
+        while (frame?.ParentFrameInfo is { } parent) frame = parent;
+        var site = Uri.TryCreate(frame?.Source, UriKind.Absolute, out var opener) && opener.Scheme is ("http" or "https") ? opener : null;
+        if (_document.Privacy.BlockPopups && !args.IsUserInitiated && (site is null || FindOrCreateSiteRule(site.GetLeftPart(UriPartial.Authority), false)?.AllowPopups != true))
+        {
+            SetStatus($"Blocked a pop-up {(site is null ? "" : "from " + site.Host + " ")}that opened without your action.");
+            return;
+        }
+        AddWebTab(args.Uri);
+        SetStatus("Opened a pop-up in a new tab.");
     }
 }

@@ -2,6 +2,7 @@ using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
 using System.IO;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
@@ -10,7 +11,90 @@ using System.Windows.Input;
 namespace ZalnoNo.Windows;
 
 public sealed partial class BrowserWindow : Window {
-    private void ShowSitePermissions() => throw new NotImplementedException(); // SKELETON
+    private void ShowSitePermissions() {
+        if (!Uri.TryCreate(ActiveBrowser()?.CoreWebView2?.Source, UriKind.Absolute, out var uri)
+            || uri.Scheme is not ("http" or "https")) {
+            SetStatus("Open a web page before reviewing its site permissions."); return;
+        }
+        var origin = uri.GetLeftPart(UriPartial.Authority);
+        var dialog = DismissibleDialog("Site permissions — " + uri.Host, 620, 430);
+        var root = new DockPanel { Margin = new Thickness(12) };
+        var autofill = new CheckBox {
+            Content = "Allow saved login fill for this site",
+            Margin = new Thickness(0, 0, 0, 8)
+        };
+        AutomationProperties.SetName(autofill, "Allow saved login fill for " + uri.Host);
+        AutomationProperties.SetHelpText(autofill, "When checked, ZalnoNo may fill a selected Vault login after you confirm. It never fills or submits a login automatically.");
+        autofill.IsChecked = FindOrCreateSiteRule(origin, false)?.AllowAutofill ?? true;
+        var list = new ListBox();
+        AutomationProperties.SetName(list, "Site permissions for " + uri.Host);
+        var site = new SitePermissionsDialog { permissions = list, owner = this, origin = origin, uri = uri, autofill = autofill, dialog = dialog };
+        autofill.Checked += site.OnAutofillChanged; autofill.Unchecked += site.OnAutofillChanged;
+        var actions = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 8) };
+        actions.Children.Add(Button("_Remove selected", "Remove the selected saved permission so the site asks again", site.OnRemove));
+        actions.Children.Add(Button("_Clear site permissions", "Remove every saved permission for this site", site.OnClearAll));
+        DockPanel.SetDock(actions, Dock.Top); DockPanel.SetDock(autofill, Dock.Top);
+        root.Children.Add(actions); root.Children.Add(autofill); root.Children.Add(list);
+        dialog.Content = root;
+        list.KeyDown += site.OnKeyDown;
+        dialog.Loaded += site.OnLoaded;
+        dialog.Loaded += (_, _) => { if (HighContrastEnabled) ApplyHighContrast(dialog, _document); };
+        dialog.ShowDialog();
+    }
+
+    private BrowserSiteRule? FindOrCreateSiteRule(string origin, bool create) {
+        var rule = _document.SiteRules.FirstOrDefault(rule => string.Equals(rule.Origin, origin, StringComparison.OrdinalIgnoreCase));
+        if (rule == null && create) _document.SiteRules.Add(rule = new BrowserSiteRule { Origin = origin });
+        return rule;
+    }
+
+    private void HandlePermissionRequest(CoreWebView2 core, CoreWebView2PermissionRequestedEventArgs args) {
+        if (!TryCurrentOrigin(core, out var origin, out var host)) return;
+        var kind = args.PermissionKind.ToString();
+        // The answer lives in the site rule, so WebView2 must not keep one of its own.
+        args.SavesInProfile = false;
+        if (FindOrCreateSiteRule(origin, false)?.Permissions.TryGetValue(kind, out var saved) == true) {
+            args.State = saved == "allow" ? CoreWebView2PermissionState.Allow : CoreWebView2PermissionState.Deny;
+            return;
+        }
+        // A dialog must not open inside a WebView2 event, so the request waits for the answer.
+        var deferral = args.GetDeferral();
+        Dispatcher.BeginInvoke(() => {
+            try {
+                var allow = MessageBox.Show(this, $"{host} asks for {PermissionLabel(kind)} permission. Allow it? ZalnoNo will remember your answer for this site.", "Site permission", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes;
+                args.State = allow ? CoreWebView2PermissionState.Allow : CoreWebView2PermissionState.Deny;
+                FindOrCreateSiteRule(origin, true)!.Permissions[kind] = allow ? "allow" : "deny";
+                if (SaveDocument()) SetStatus($"{(allow ? "Allowed" : "Denied")} {PermissionLabel(kind)} for {host}. Change it in Site permissions.");
+            } finally { deferral.Complete(); }
+        });
+    }
+
+    private void ShowPrivacySettings() {
+        var dialog = DismissibleDialog("Browser privacy settings", 560, 300);
+        dialog.SizeToContent = SizeToContent.Height;
+        var panel = new StackPanel { Margin = new Thickness(16) };
+        var privacy = _document.Privacy;
+        void Switch(string text, string help, bool value, Action<bool> set) {
+            var box = new CheckBox { Content = text, IsChecked = value, Margin = new Thickness(0, 0, 0, 8) };
+            AutomationProperties.SetHelpText(box, help);
+            RoutedEventHandler changed = (_, _) => {
+                set(box.IsChecked == true); RefreshHomepage();
+                if (SaveDocument()) SetStatus(text.Replace("_", "") + (box.IsChecked == true ? ": on." : ": off."));
+            };
+            box.Checked += changed; box.Unchecked += changed;
+            panel.Children.Add(box);
+        }
+        Switch("Block _trackers", "Block requests to known advertising and tracking sites, except on sites allowed to use them", privacy.BlockTrackers, value => privacy.BlockTrackers = value);
+        Switch("Block _pop-ups", "Block pop-up windows that a page opens without your action, except on sites allowed to open them", privacy.BlockPopups, value => privacy.BlockPopups = value);
+        Switch("Sync _history", "Sync browser history through the ZalnoNo Vault", privacy.SyncHistory, value => privacy.SyncHistory = value);
+        Switch("Sync open _tabs", "Sync the browser session's open tabs through the ZalnoNo Vault", privacy.SyncSessions, value => privacy.SyncSessions = value);
+        var close = Button("_Close", "Close privacy settings", (_, _) => dialog.Close());
+        close.HorizontalAlignment = System.Windows.HorizontalAlignment.Right;
+        panel.Children.Add(close);
+        dialog.Content = panel;
+        dialog.Loaded += (_, _) => { if (HighContrastEnabled) ApplyHighContrast(dialog, _document); panel.Children[0].Focus(); };
+        dialog.ShowDialog();
+    }
 
     private static string PermissionLabel(string kind) => kind switch {
         "Geolocation" => "location",
@@ -23,7 +107,37 @@ public sealed partial class BrowserWindow : Window {
         _ => string.Concat(kind.Select((character, index) => index > 0 && char.IsUpper(character) ? " " + char.ToLowerInvariant(character) : char.ToLowerInvariant(character).ToString())),
     };
 
-    private void ShowPasswords() => throw new NotImplementedException(); // SKELETON
+    private void ShowPasswords() {
+        if (_isPrivate) { SetStatus("Vault passwords are unavailable in a private window."); return; }
+        if (_main.VaultStatus != "ready") { SetStatus("Unlock the ZalnoNo Vault before using saved passwords."); return; }
+        var core = ActiveBrowser()?.CoreWebView2;
+        if (core == null || !TryCurrentOrigin(core, out var origin, out var host)) { SetStatus("Open a web page before choosing a saved password."); return; }
+        var dialog = DismissibleDialog("Saved passwords — " + host, 720, 500);
+        var panel = new DockPanel { Margin = new Thickness(12) };
+        var logins = new ListBox();
+        AutomationProperties.SetName(logins, "Saved Vault logins for " + host);
+        AutomationProperties.SetHelpText(logins, "Choose a login. Password values are never shown here. Fill always asks for confirmation and never submits the form.");
+        var saved = new SavedLoginsDialog { owner = this, origin = origin, logins = logins, host = host, dialog = dialog, core = core, priorFocus = Keyboard.FocusedElement };
+        var actions = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 8) };
+        actions.Children.Add(Button("_Fill selected", "Fill the selected saved login after confirmation; ZalnoNo does not submit the form", saved.OnFill));
+        actions.Children.Add(Button("_Save for this site", "Save a reference to the selected Vault login for this exact site", saved.OnSave));
+        actions.Children.Add(Button("_Remove from site", "Remove the selected saved-login reference from this site", saved.OnRemove));
+        actions.Children.Add(Button("_Close", "Close saved passwords", saved.OnClose));
+        DockPanel.SetDock(actions, Dock.Top);
+        panel.Children.Add(actions);
+        panel.Children.Add(logins);
+        dialog.Content = panel;
+        logins.MouseDoubleClick += saved.OnDoubleClick;
+        logins.KeyDown += saved.OnKeyDown;
+        dialog.Loaded += (_, _) => { if (HighContrastEnabled) ApplyHighContrast(dialog, _document); };
+        dialog.Loaded += saved.OnLoaded;
+        dialog.Closed += saved.OnClosed;
+        dialog.ShowDialog();
+    }
+
+    private static bool IsVaultLoginItem((string Id, JsonObject Item) entry) => (string?)entry.Item["type"] == "login";
+
+    private static string VaultItemTitle((string Id, JsonObject Item) entry) => (string?)entry.Item["title"] ?? "";
 
     private static bool SavedSiteMatchesOrigin(string site, string origin) {
         static string Host(Uri uri) { var host = uri.Host.TrimEnd('.').ToLowerInvariant(); return host.StartsWith("www.", StringComparison.Ordinal) ? host[4..] : host; }
@@ -224,6 +338,25 @@ public sealed partial class BrowserWindow : Window {
         } catch (Exception ex) { SetStatus("Reader mode could not open: " + ex.Message); }
     }
 
+    private static bool HighContrastEnabled => SystemParameters.HighContrast;
+
+    // Dialogs follow the system's high-contrast colours, and change with them.
+    private static void ApplyHighContrast(Window dialog, BrowserVaultDocument document) {
+        dialog.SetResourceReference(BackgroundProperty, SystemColors.WindowBrushKey);
+        dialog.SetResourceReference(ForegroundProperty, SystemColors.WindowTextBrushKey);
+        var pending = new Stack<object>(LogicalTreeHelper.GetChildren(dialog).Cast<object>());
+        while (pending.Count > 0) {
+            var child = pending.Pop();
+            if (child is not DependencyObject element) continue;
+            foreach (var next in LogicalTreeHelper.GetChildren(element)) pending.Push(next);
+            if (element is not Control control) continue;
+            var button = control is System.Windows.Controls.Primitives.ButtonBase;
+            control.SetResourceReference(BackgroundProperty, button ? SystemColors.ControlBrushKey : SystemColors.WindowBrushKey);
+            control.SetResourceReference(ForegroundProperty, button ? SystemColors.ControlTextBrushKey : SystemColors.WindowTextBrushKey);
+            control.SetResourceReference(BorderBrushProperty, SystemColors.WindowTextBrushKey);
+        }
+    }
+
     private void Print() {
         var core = ActiveBrowser()?.CoreWebView2;
         if (core == null) {
@@ -242,6 +375,12 @@ public sealed partial class BrowserWindow : Window {
         if (entry == null) _document.History.Add(new BrowserHistoryEntry { Title = string.IsNullOrWhiteSpace(core.DocumentTitle) ? url : core.DocumentTitle, Url = url });
         else { entry.Title = string.IsNullOrWhiteSpace(core.DocumentTitle) ? entry.Title : core.DocumentTitle; entry.VisitedAt = DateTimeOffset.UtcNow; entry.VisitCount = Math.Min(entry.VisitCount + 1, 1000000); }
         if (_document.History.Count > 20000) _document.History.RemoveRange(0, _document.History.Count - 20000);
+        SaveDocument();
+    }
+
+    private void SaveSession() {
+        if (_isPrivate) return;
+        _document.Session.OpenTabUrls = CurrentTabUrls().Take(200).ToList();
         SaveDocument();
     }
 

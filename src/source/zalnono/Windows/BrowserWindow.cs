@@ -43,6 +43,15 @@ public sealed partial class BrowserWindow : Window
         dialog.ShowDialog();
     }
 
+    private void OpenDownloadsFolder()
+    {
+        // Downloads go to the browser profile's folder; before any page has started, that is the user's Downloads folder.
+        var folder = _tabs.Items.OfType<TabItem>().Select(tab => (tab.Tag as Microsoft.Web.WebView2.Wpf.WebView2)?.CoreWebView2).FirstOrDefault(core => core is not null)?.Profile.DefaultDownloadFolderPath
+            ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads");
+        try { Directory.CreateDirectory(folder); Process.Start(new ProcessStartInfo(folder) { UseShellExecute = true }); SetStatus("Opened the downloads folder, " + folder + "."); }
+        catch (Exception error) { SetStatus("The downloads folder could not be opened: " + error.Message); }
+    }
+
     private void RefreshDownloadsList(ListBox downloads)
     {
         downloads.Items.Clear();
@@ -95,7 +104,7 @@ public sealed partial class BrowserWindow : Window
         dialog.ShowDialog();
     }
 
-    private void ShowBrowserProfiles()
+    private void ShowProfiles()
     {
         var available = new List<(string Id, BrowserVaultDocument Profile)>();
         var dialog = new Window { Title = "Switch browser profile", Owner = this, Width = 500, Height = 390, MinWidth = 390, MinHeight = 260, SizeToContent = SizeToContent.Height, WindowStartupLocation = WindowStartupLocation.CenterOwner, ResizeMode = ResizeMode.CanResize, Foreground = Brushes.White, Background = new SolidColorBrush(Color.FromRgb(7, 7, 7)) };
@@ -130,6 +139,23 @@ public sealed partial class BrowserWindow : Window
         profiles.MouseDoubleClick += (_, _) => Switch(); profiles.KeyDown += (_, e) => { if (e.Key == Key.Enter) { Switch(); e.Handled = true; } else if (e.Key == Key.Escape) dialog.Close(); };
         dialog.ContentRendered += (_, _) => { Refresh(); profiles.SelectedIndex = Math.Max(0, available.FindIndex(profile => profile.Profile.ProfileId == _document.ProfileId)); profiles.Focus(); };
         dialog.ShowDialog();
+    }
+
+    private string? PromptForText(string title, string label, string initial)
+    {
+        var dialog = new Window { Title = title, Owner = this, Width = 460, MinWidth = 360, SizeToContent = SizeToContent.Height, WindowStartupLocation = WindowStartupLocation.CenterOwner, ResizeMode = ResizeMode.NoResize, Foreground = Brushes.White, Background = new SolidColorBrush(Color.FromRgb(7, 7, 7)) };
+        var panel = new StackPanel { Margin = new Thickness(14) };
+        var input = new TextBox { Text = initial, MinWidth = 300, MinHeight = 30, Foreground = Brushes.White, Background = new SolidColorBrush(Color.FromRgb(18, 18, 18)) };
+        panel.Children.Add(AccessibleWindowParts.Label(label, input)); panel.Children.Add(input);
+        var buttons = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 12, 0, 0) };
+        var ok = Button("OK", (_, _) => dialog.DialogResult = true); ok.IsDefault = true;
+        var cancel = Button("Cancel", (_, _) => dialog.DialogResult = false); cancel.IsCancel = true;
+        buttons.Children.Add(ok); buttons.Children.Add(cancel); panel.Children.Add(buttons);
+        dialog.Content = panel;
+        dialog.ContentRendered += (_, _) => { input.Focus(); input.SelectAll(); };
+        if (dialog.ShowDialog() != true) return null;
+        var text = input.Text.Trim();
+        return text.Length == 0 ? null : text;
     }
 
     private void ShowHomepageSections()
