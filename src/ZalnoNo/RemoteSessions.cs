@@ -141,14 +141,14 @@ public sealed class SessionHost : IDisposable
             var permissions = ShareLinkPermissions.From(request);
             ok = true;
             control = permissions.Control;
-            said = "Someone connected with your share link. It allows " + permissions.DescribeForOwner() + ".";
+            said = " connected with your share link. It allows " + permissions.DescribeForOwner() + ".";
         }
         else
         {
             ok = control = OwnerTrust.Verify(request);
             said = ok
-                ? "You connected to this computer from another of your computers."
-                : "A connection to this computer was refused: it didn't prove it came from this computer's owner.";
+                ? ", another of your computers, connected to this one."
+                : " tried to connect, and was refused: it didn't prove it came from this computer's owner.";
         }
         await _relay.ReplyAsync(new JsonObject
         {
@@ -167,8 +167,13 @@ public sealed class SessionHost : IDisposable
             }
             _ = Task.Run(() => SendFramesAsync(from, stop.Token));
         }
-        _announce(said);
+        _announce(await NameOfAsync(from) + said);
     }
+
+    // The name the relay knows a computer by.
+    async Task<string> NameOfAsync(string machineId) =>
+        RelayDevices.From(await _relay.RequestAsync("machines"), _relay.MachineId)
+            .FirstOrDefault(m => m.MachineId == machineId)?.DisplayName is { Length: > 0 } name ? name : "Someone";
 
     bool Stop(string peer)
     {
