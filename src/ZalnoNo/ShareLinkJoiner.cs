@@ -69,7 +69,7 @@ internal static class RemoteConnect
         if (OwnerTrust.Prove(requestId, relay.MachineId, device.MachineId) is not { } owned)
         {
             return new(false, "This computer isn't enrolled as its owner's yet, so it can't connect to " + name +
-                ". Enrol it from a computer that is, then try again.");
+                ". Choose Make this computer mine in ZalnoNo first, then try again.");
         }
         var answer = await relay.RequestAsync("connect", new JsonObject
         {
