@@ -39,8 +39,6 @@ public sealed class RelayClient : IAsyncDisposable
 
     public string MachineId { get; }
 
-    public bool IsConnected => _connected;
-
     /// <summary>Every message that is not an answer. Raised off the UI thread.</summary>
     public event Action<JsonElement>? Pushed;
 

@@ -7,7 +7,6 @@ public sealed record ShareLinkJoinOutcome(bool Ok, string Reason, string CodeMod
 {
     public string? MachineId { get; init; }
     public string? MachineName { get; init; }
-    public ShareLinkPermissions Permissions { get; init; } = new(false, false, false, false);
 
     public static ShareLinkJoinOutcome From(JsonElement answer)
     {
@@ -23,7 +22,6 @@ public sealed record ShareLinkJoinOutcome(bool Ok, string Reason, string CodeMod
         {
             MachineId = Text(answer, "machineId"),
             MachineName = machine,
-            Permissions = ShareLinkPermissions.From(answer),
         };
     }
 
