@@ -56,7 +56,7 @@ public sealed class MainWindow : Window
             panel.Children.Add(button);
         }
         Add("Open the _browser", () => { _ = RefreshDevicesAsync(); new BrowserWindow(this) { Owner = this }.Show(); });
-        Add("_Share this computer", () => new ShareThisComputerWindow(new RelayShareLinkService(_relay, Environment.MachineName, Announce)) { Owner = this }.Show());
+        Add("_Share this computer", () => new ShareThisComputerWindow(new RelayShareLinkService(_relay, Environment.MachineName, Announce, _host)) { Owner = this }.Show());
         Add("Setup _checklist", () => new SetupChecklistWindow(new SetupChecklist(() => _settings, () => ZalnoNoSettingsStore.Save(_settings)), Announce) { Owner = this }.ShowDialog());
         Add("_Vault", ShowVault);
         Add("Make this computer _mine", ShowOwnerKey);

@@ -25,6 +25,8 @@ public sealed class RelayClient : IAsyncDisposable
     readonly CancellationTokenSource _stop = new();
     readonly SemaphoreSlim _sending = new(1, 1);
     readonly ConcurrentDictionary<string, TaskCompletionSource<JsonElement>> _waiting = new();
+    // Ends when the first connection attempt has: hello answered, or the attempt failed.
+    readonly TaskCompletionSource _firstAttempt = new(TaskCreationOptions.RunContinuationsAsynchronously);
     ClientWebSocket? _socket;
     Task? _loop;
     volatile bool _connected;
@@ -49,17 +51,22 @@ public sealed class RelayClient : IAsyncDisposable
 
     /// <summary>
     /// Sends a request and waits for its answer. A requestId already in <paramref name="fields"/> is kept.
-    /// Without a connection, or when no answer comes in time, the answer carries error "offline".
+    /// Once started, it waits for the first connection attempt to end. Without a connection, or when
+    /// no answer comes in time, the answer carries error "offline".
     /// </summary>
-    public Task<JsonElement> RequestAsync(string type, JsonObject? fields = null, CancellationToken cancel = default)
+    public async Task<JsonElement> RequestAsync(string type, JsonObject? fields = null, CancellationToken cancel = default)
     {
         var message = fields ?? new JsonObject();
         message["type"] = type;
         message["requestId"] ??= Guid.NewGuid().ToString("N");
+        if (_loop != null)
+        {
+            await _firstAttempt.Task.WaitAsync(cancel);
+        }
         var socket = _socket;
         return _connected && socket != null
-            ? AskAsync(socket, message, cancel)
-            : Task.FromResult(Offline(message["requestId"]!.GetValue<string>()));
+            ? await AskAsync(socket, message, cancel)
+            : Offline(message["requestId"]!.GetValue<string>());
     }
 
     /// <summary>Hands <paramref name="message"/> to another relay client, which gets it with "from".</summary>
@@ -107,6 +114,7 @@ public sealed class RelayClient : IAsyncDisposable
             await _loop;
         }
         AnswerAllOffline();
+        _firstAttempt.TrySetResult();
     }
 
     internal static string? Text(JsonElement element, string name) =>
@@ -145,6 +153,7 @@ public sealed class RelayClient : IAsyncDisposable
                 if (Error(hello) == null)
                 {
                     _connected = true;
+                    _firstAttempt.TrySetResult();
                     Connected?.Invoke();
                 }
                 else
@@ -163,6 +172,7 @@ public sealed class RelayClient : IAsyncDisposable
                 _socket = null;
                 socket.Dispose();
                 AnswerAllOffline();
+                _firstAttempt.TrySetResult();
             }
             try
             {

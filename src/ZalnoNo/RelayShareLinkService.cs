@@ -4,8 +4,11 @@ using ZalnoNo.CoreServices;
 
 namespace ZalnoNo.Windows;
 
-/// <summary>Share this computer's links, kept by the relay. Every failure comes back as a sentence to show.</summary>
-public sealed class RelayShareLinkService(RelayClient relay, string computerName, Action<string> announce) : IShareLinkService
+/// <summary>
+/// Share this computer's links, kept by the relay. Every failure comes back as a sentence to show.
+/// Revoking a link ends the sessions of <paramref name="sessions"/> that came through it.
+/// </summary>
+public sealed class RelayShareLinkService(RelayClient relay, string computerName, Action<string> announce, SessionHost? sessions = null) : IShareLinkService
 {
     public string ComputerName => computerName;
 
@@ -41,10 +44,18 @@ public sealed class RelayShareLinkService(RelayClient relay, string computerName
     public async Task<(ShareLinkInfo? link, string? error)> SetShareLinkPermanentAsync(string id, bool permanent) =>
         LinkOf(await relay.RequestAsync("link-permanent", new JsonObject { ["id"] = id, ["permanent"] = permanent }));
 
-    public async Task<string?> RevokeShareLinkAsync(string id) =>
-        RelayClient.Error(await relay.RequestAsync("link-revoke", new JsonObject { ["id"] = id })) is { } error
-            ? Sentence(error)
-            : null;
+    public async Task<string?> RevokeShareLinkAsync(string id)
+    {
+        if (RelayClient.Error(await relay.RequestAsync("link-revoke", new JsonObject { ["id"] = id })) is { } error)
+        {
+            return Sentence(error);
+        }
+        if (sessions != null)
+        {
+            await sessions.EndLinkSessionsAsync(id);
+        }
+        return null;
+    }
 
     static (ShareLinkInfo? link, string? error) LinkOf(JsonElement answer)
     {

@@ -71,8 +71,8 @@ public sealed class SessionHost : IDisposable
     readonly Func<byte[]?> _captureJpeg;
     readonly Action<double, double, string> _click;
     readonly Action<string> _announce;
-    // The sessions on now, by the controller's machineId: whether it may control, and its frame loop's stop.
-    readonly Dictionary<string, (bool Control, CancellationTokenSource Stop)> _sessions = new();
+    // The sessions on now, by the controller's machineId: whether it may control, the link it came through, and its frame loop's stop.
+    readonly Dictionary<string, (bool Control, string? LinkId, CancellationTokenSource Stop)> _sessions = new();
 
     public SessionHost(RelayClient relay, Func<byte[]?> captureJpeg, Action<double, double, string> click, Action<string> announce)
     {
@@ -163,11 +163,28 @@ public sealed class SessionHost : IDisposable
             Stop(from);
             lock (_sessions)
             {
-                _sessions[from] = (control, stop);
+                _sessions[from] = (control, RelayClient.Text(request, "linkId"), stop);
             }
             _ = Task.Run(() => SendFramesAsync(from, stop.Token));
         }
         _announce(await NameOfAsync(from) + said);
+    }
+
+    /// <summary>Ends the sessions that came through a link, as when it is revoked: no more frames, and session-end to the other side.</summary>
+    public async Task EndLinkSessionsAsync(string linkId)
+    {
+        List<string> peers;
+        lock (_sessions)
+        {
+            peers = _sessions.Where(session => session.Value.LinkId == linkId).Select(session => session.Key).ToList();
+        }
+        foreach (var peer in peers)
+        {
+            if (Stop(peer))
+            {
+                await _relay.SendAsync(peer, new JsonObject { ["type"] = "session-end" });
+            }
+        }
     }
 
     // The name the relay knows a computer by.

@@ -14,8 +14,12 @@ internal static class ZalnoNoHealth
     /// <summary>Sent as X-App-Key. It names the app to the endpoint; it is not a secret.</summary>
     private const string AppKey = "zalnono-windows";
 
+    /// <summary>Points the reports at another endpoint, such as the relay stand-in's.</summary>
+    private const string EndpointVariable = "ZALNONO_APP_HEALTH";
+
     private static readonly Lazy<AppHealth> Health = new(() =>
-        new AppHealth(AppName, AppKey, Version(), ZalnoNoSettingsStore.SettingsDirectory));
+        new AppHealth(AppName, AppKey, Version(), ZalnoNoSettingsStore.SettingsDirectory,
+            endpoint: Environment.GetEnvironmentVariable(EndpointVariable) is { Length: > 0 } endpoint ? endpoint : AppHealth.DefaultEndpoint));
 
     /// <summary>The running build's version, without the source revision the build appends after '+'.</summary>
     private static string Version()

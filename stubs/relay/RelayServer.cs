@@ -1,6 +1,6 @@
 // A stand-in for ZalnoNo's relay and telemetry server, for development and tests. It is not the real
-// relay: it serves the protocol in relay.md and the app-health endpoints on 127.0.0.1, keeps its state
-// in memory only, and answers only from what its clients sent it.
+// relay: it serves what ZalnoNo's RelayClient sends and the app-health endpoints on 127.0.0.1, keeps its
+// state in memory only, and answers only from what its clients sent it.
 using System.Buffers.Text;
 using System.Net;
 using System.Net.WebSockets;
@@ -410,13 +410,13 @@ public sealed class RelayServer : IAsyncDisposable
         return o;
     }
 
-    /// <summary>What a visitor learns about a link: its computer, owner and what it allows.</summary>
+    /// <summary>What a visitor learns about a link: its computer and what it allows. No client tells it an owner's name.</summary>
     private JsonObject About(Link link)
     {
         var name = _computers.GetValueOrDefault(link.Owner)?.Name ?? "";
         return new JsonObject
         {
-            ["codeMode"] = link.CodeMode, ["ownerName"] = name, ["machineId"] = link.Owner,
+            ["codeMode"] = link.CodeMode, ["machineId"] = link.Owner,
             ["machineName"] = name, ["permissions"] = link.Permissions.DeepClone(),
         };
     }

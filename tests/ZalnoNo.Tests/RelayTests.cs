@@ -43,7 +43,7 @@ public class RelayTests
             throw new TimeoutException("never said " + part);
         }
 
-        public RelayShareLinkService Links => new(Relay, "Desk", _ => { });
+        public RelayShareLinkService Links => new(Relay, "Desk", _ => { }, Host);
 
         public async ValueTask DisposeAsync()
         {
@@ -82,6 +82,20 @@ public class RelayTests
         Assert.Null(await links.RevokeShareLinkAsync(link.Id));
         Assert.DoesNotContain((await links.ListShareLinksAsync()).links!, l => l.Id == link.Id);
         Assert.Contains("no longer exists", await links.RevokeShareLinkAsync(link.Id));
+    }
+
+    [Fact]
+    public async Task ARequestMadeRightAfterStartWaitsForTheConnection()
+    {
+        await using var server = await RelayServer.StartAsync();
+        await using var owner = await Computer.StartAsync(server.WebSocketUri, "desk-1", "Desk");
+        var link = await LinkAsync(owner);
+        await using var guest = new RelayClient(server.WebSocketUri, "laptop-2", "Laptop");
+
+        guest.Start();
+        var (machine, _, error) = await new ShareLinkJoiner(guest, link.Id).InfoAsync();
+
+        Assert.Equal(("Desk", null), (machine, error));
     }
 
     [Fact]
@@ -165,7 +179,7 @@ public class RelayTests
 
         Assert.Null(error);
         Assert.Equal("Desk", machine);
-        Assert.StartsWith("Connect to Desk", question);
+        Assert.StartsWith("Connect to Desk?", question);
         Assert.EndsWith("You'll be able to control it with your keyboard and chat.", question);
     }
 
@@ -244,5 +258,31 @@ public class RelayTests
         });
         Assert.Equal((false, "refused"), (answer.GetProperty("ok").GetBoolean(), answer.GetProperty("reason").GetString()));
         await desk.SaidAsync("refused");
+    }
+
+    [Fact]
+    public async Task RevokingALinkEndsTheSessionsThatCameThroughIt()
+    {
+        await using var server = await RelayServer.StartAsync();
+        await using var owner = await Computer.StartAsync(server.WebSocketUri, "desk-1", "Desk");
+        await using var guest = await Computer.StartAsync(server.WebSocketUri, "laptop-2", "Laptop");
+        var link = await LinkAsync(owner, permissions: new(true, false, false, false));
+        var frames = 0;
+        var ended = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        using var session = new ControllingSession(guest.Relay, "desk-1");
+        session.FrameReceived += _ => Interlocked.Increment(ref frames);
+        session.Ended += () => ended.TrySetResult();
+        Assert.True((await new ShareLinkJoiner(guest.Relay, link.Id).JoinAsync(null, null)).Ok);
+        await owner.SaidAsync("Laptop connected");
+
+        Assert.Null(await owner.Links.RevokeShareLinkAsync(link.Id));
+
+        await ended.Task.WaitAsync(Wait);
+        await session.PointerAsync(0.5, 0.5, "left");
+        await Task.Delay(200);
+        var seen = Volatile.Read(ref frames);
+        await Task.Delay(1500);
+        Assert.Equal(seen, Volatile.Read(ref frames));
+        Assert.Empty(owner.Clicks);
     }
 }

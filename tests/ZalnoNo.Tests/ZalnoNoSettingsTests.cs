@@ -1,3 +1,4 @@
+using ZalnoNo.RelayStub;
 using ZalnoNo.Windows;
 using Xunit;
 
@@ -66,5 +67,20 @@ public class ZalnoNoSettingsTests : IDisposable
         var reloaded = ZalnoNoSettingsStore.Load();
         Assert.Equal("no", reloaded.NvdaAddonChoice);
         Assert.Equal(["nvda-addon", "uac"], reloaded.SkippedSetupItems!.Split(',').Order());
+    }
+
+    [Fact]
+    public async Task ZalnoNoHealthReportsToTheEndpointItsVariableNames()
+    {
+        await using var relay = await RelayServer.StartAsync();
+        Environment.SetEnvironmentVariable("ZALNONO_APP_HEALTH", relay.TelemetryEndpoint);
+        Directory.CreateDirectory(ZalnoNoSettingsStore.SettingsDirectory);
+        File.Delete(Path.Combine(ZalnoNoSettingsStore.SettingsDirectory, "app_health.json"));
+
+        ZalnoNoHealth.OnStartup();
+        ZalnoNoHealth.ReportRuntimeFault("crash", "app");
+
+        for (var i = 0; i < 100 && relay.TelemetryEvents.Count < 2; i++) await Task.Delay(50);
+        Assert.Equal(["app_started", "error"], relay.TelemetryEvents.Select(e => (string?)e["event"]));
     }
 }
