@@ -24,6 +24,7 @@ public sealed class MainWindow : Window
     readonly ZalnoNoSettings _settings;
     readonly Mutex? _single;
     readonly TextBlock _status = new() { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 12, 0, 0) };
+    readonly ListBox _deviceList = new() { MinHeight = 60, MaxHeight = 200, Margin = new Thickness(0, 0, 0, 6) };
     readonly NvdaControllerBridge _nvda = new();
     readonly RelayClient _relay;
     readonly SessionHost _host;
@@ -58,6 +59,11 @@ public sealed class MainWindow : Window
         Add("Open the _browser", () => { _ = RefreshDevicesAsync(); new BrowserWindow(this) { Owner = this }.Show(); });
         Add("_Share this computer", () => new ShareThisComputerWindow(new RelayShareLinkService(_relay, Environment.MachineName, Announce, _host)) { Owner = this }.Show());
         Add("Setup _checklist", () => new SetupChecklistWindow(new SetupChecklist(() => _settings, () => ZalnoNoSettingsStore.Save(_settings)), Announce) { Owner = this }.ShowDialog());
+        panel.Children.Add(AccessibleWindowParts.Label("Your devices", _deviceList));
+        _deviceList.MouseDoubleClick += (_, _) => ConnectToSelectedDevice();
+        _deviceList.KeyDown += (_, e) => { if (e.Key == Key.Enter) { ConnectToSelectedDevice(); e.Handled = true; } };
+        panel.Children.Add(_deviceList);
+        Add("C_onnect to the selected device", ConnectToSelectedDevice);
         Add("_Vault", ShowVault);
         Add("Make this computer _mine", ShowOwnerKey);
         var launch = new CheckBox { Content = "_Launch ZalnoNo when I sign in", IsChecked = _settings.LaunchAtLogin, Margin = new Thickness(0, 6, 0, 6) };
@@ -85,6 +91,7 @@ public sealed class MainWindow : Window
         {
             _restarting = true;
             _single?.ReleaseMutex();
+            _single?.Dispose();
             Hide();
             _ = Task.Delay(TimeSpan.FromSeconds(5)).ContinueWith(_ => Dispatcher.BeginInvoke(() => Application.Current.Shutdown()));
         });
@@ -206,7 +213,20 @@ public sealed class MainWindow : Window
     {
         var answer = await _relay.RequestAsync("machines");
         var devices = RelayDevices.From(answer, _relay.MachineId);
-        await Dispatcher.BeginInvoke(() => _devices = devices);
+        await Dispatcher.BeginInvoke(() =>
+        {
+            _devices = devices;
+            _deviceList.Items.Clear();
+            foreach (var device in devices)
+                _deviceList.Items.Add(new ListBoxItem { Content = $"{device.DisplayNameForList}, {device.Platform}, {(device.IsOnline ? "online" : "offline")}.", Tag = device });
+        });
+    }
+
+    /// <summary>Connects to the device chosen in the list, as the browser homepage does; this computer isn't offered.</summary>
+    async void ConnectToSelectedDevice()
+    {
+        if ((_deviceList.SelectedItem as ListBoxItem)?.Tag is MachineRecord { IsThisDevice: false } device)
+            Announce((await ConnectFromBrowserHomepageAsync(device)).Message);
     }
 
     void OnPushed(JsonElement message)
@@ -338,7 +358,7 @@ public sealed class MainWindow : Window
         void Fill()
         {
             list.Items.Clear();
-            foreach (var (id, item) in VaultItems().OrderBy(entry => (string?)entry.Item["title"], StringComparer.CurrentCultureIgnoreCase))
+            foreach (var (id, item) in VaultItems().Where(entry => (string?)entry.Item["type"] != BrowserVaultDocument.VaultItemType).OrderBy(entry => (string?)entry.Item["title"], StringComparer.CurrentCultureIgnoreCase))
                 list.Items.Add(new ListBoxItem { Content = $"{(string?)item["title"]}, {(string?)item["type"]}", Tag = id });
             if (list.Items.Count > 0) list.SelectedIndex = 0;
         }

@@ -86,8 +86,6 @@ public sealed partial class BrowserWindow : Window {
         }
         Switch("Block _trackers", "Block requests to known advertising and tracking sites, except on sites allowed to use them", privacy.BlockTrackers, value => privacy.BlockTrackers = value);
         Switch("Block _pop-ups", "Block pop-up windows that a page opens without your action, except on sites allowed to open them", privacy.BlockPopups, value => privacy.BlockPopups = value);
-        Switch("Sync _history", "Sync browser history through the ZalnoNo Vault", privacy.SyncHistory, value => privacy.SyncHistory = value);
-        Switch("Sync open _tabs", "Sync the browser session's open tabs through the ZalnoNo Vault", privacy.SyncSessions, value => privacy.SyncSessions = value);
         var close = Button("_Close", "Close privacy settings", (_, _) => dialog.Close());
         close.HorizontalAlignment = System.Windows.HorizontalAlignment.Right;
         panel.Children.Add(close);
@@ -293,7 +291,7 @@ public sealed partial class BrowserWindow : Window {
               return blocks;
             })();
             """);
-            var extracted = JsonSerializer.Deserialize<List<ReaderBlock>>(json) ?? [];
+            var extracted = JsonSerializer.Deserialize<List<ReaderBlock>>(json, JsonSerializerOptions.Web) ?? [];
             if (extracted.Sum(block => block.Text?.Length ?? 0) < 40) { SetStatus("Reader mode could not find enough readable text on this page."); return; }
             const int readerLimit = 250000;
             var remaining = readerLimit;
