@@ -171,16 +171,15 @@ public sealed class AppHealth
         {
             for (int i = 0; i < 5; i++)
             {
-                JsonObject item; JsonArray rest;
+                JsonObject item;
                 lock (_lock)
                 {
                     if (_state["queue"] is not JsonArray q || q.Count == 0) break;
-                    item = q[0] as JsonObject; rest = new JsonArray();
-                    for (int k = 1; k < q.Count; k++) rest.Add(q[k]?.DeepClone());
+                    item = q[0] as JsonObject;
                 }
                 try { using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(8));
                     await PostAsync("/event", item, cts.Token).ConfigureAwait(false);
-                    lock (_lock) { _state["queue"] = rest; Save(); }
+                    lock (_lock) { (_state["queue"] as JsonArray)?.Remove(item); Save(); }
                 }
                 catch (HttpRequestException) { break; }
             }
