@@ -160,9 +160,9 @@ public sealed class SessionHost : IDisposable
         if (ok && from.Length > 0)
         {
             var stop = new CancellationTokenSource();
-            Stop(from);
             lock (_sessions)
             {
+                Stop(from);
                 _sessions[from] = (control, RelayClient.Text(request, "linkId"), stop);
             }
             _ = Task.Run(() => SendFramesAsync(from, stop.Token));

@@ -72,7 +72,9 @@ public sealed partial class BrowserWindow : Window
         Content = root;
         PreviewKeyDown += Window_KeyDown;
         InputManager.Current.PreProcessInput += BrowserPreProcessInput;
-        SourceInitialized += (_, _) => InstallWebViewHotkeys();
+        // The hotkeys are system-wide, so they are held only while this window is active.
+        Activated += (_, _) => InstallWebViewHotkeys();
+        Deactivated += (_, _) => RemoveWebViewHotkeys();
         Loaded += (_, _) => { LoadVaultDocument(); AddHomepage(); if (!_isPrivate) RestoreSession(); SetStatus(_isPrivate ? "Private window ready. Browsing data in this window is erased when it closes." : "Browser ready. Type an address or search, or use the homepage."); _address.Focus(); };
         Closing += (_, _) => { if (!_isPrivate) SaveSession(); };
         Closed += (_, _) =>

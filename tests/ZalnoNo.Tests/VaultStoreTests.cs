@@ -119,14 +119,18 @@ public sealed class VaultStoreTests : IDisposable
         vault.AddIfAbsent(VaultTestData.Login("kept.test", "cy"), "o-done");
         using var otherDevice = VaultCrypto.NewDeviceKey();
 
+        var numberTitle = VaultTestData.Login("number.test", "ed");
+        numberTitle["title"] = 42;
+
         var r = VaultOfferImport.Process(vault, [
+            Offer(vault, "o-number", numberTitle),
             Offer(vault, "o-copy", VaultTestData.Login("https://www.example.com/login", "Ann", "same-password")),
             Offer(vault, "o-done", VaultTestData.Login("kept.test", "cy")),
             Offer(vault, "o-lost", VaultTestData.Login("lost.test", "di"), VaultCrypto.PublicBytes(otherDevice)),
         ]);
 
         Assert.Equal(2, r.AlreadyThere);
-        Assert.Equal(1, r.Unreadable);
+        Assert.Equal(2, r.Unreadable);
         Assert.Equal(["o-copy", "o-done"], r.Acknowledge);
         Assert.Empty(r.Puts);
         Assert.False(vault.HasItem("o-copy"));

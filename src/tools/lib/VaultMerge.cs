@@ -138,8 +138,8 @@ public static class VaultOfferImport
 			}
 
 			if (item["item"] is not JsonObject fields
-				|| string.IsNullOrWhiteSpace((string?)fields["title"])
-				|| string.IsNullOrWhiteSpace((string?)fields["type"]))
+				|| fields["title"] is not JsonValue title || !title.TryGetValue(out string? titleText) || string.IsNullOrWhiteSpace(titleText)
+				|| fields["type"] is not JsonValue type || !type.TryGetValue(out string? typeText) || string.IsNullOrWhiteSpace(typeText))
 			{
 				r.Unreadable++; // readable, but not somewhere to write down a password
 				continue;

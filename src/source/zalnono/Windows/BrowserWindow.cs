@@ -76,9 +76,9 @@ public sealed partial class BrowserWindow : Window
         var grid = new Grid { Margin = new Thickness(14) }; grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto }); grid.RowDefinitions.Add(new RowDefinition()); grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         var label = new TextBlock { Text = backwards ? "Search backwards" : "Text to find" }; grid.Children.Add(label);
         var input = new TextBox { Name = "TextToFind", MinWidth = 300, MinHeight = 30, Foreground = Brushes.White, Background = new SolidColorBrush(Color.FromRgb(18, 18, 18)) }; AutomationProperties.SetName(input, "Text to find"); Grid.SetRow(input, 1); grid.Children.Add(input);
-        var buttons = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal }; var find = Button(backwards ? "Find previous" : "Find next", async (_, _) => await Search(false)); var findBackwards = Button("Find previous", async (_, _) => await Search(true)); var close = Button("Close", (_, _) => dialog.Close()); buttons.Children.Add(find); buttons.Children.Add(findBackwards); buttons.Children.Add(close); Grid.SetRow(buttons, 2); grid.Children.Add(buttons);
+        var buttons = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal }; var find = Button(backwards ? "Find previous" : "Find next", async (_, _) => await Search(backwards)); var findBackwards = Button("Find previous", async (_, _) => await Search(true)); var close = Button("Close", (_, _) => dialog.Close()); buttons.Children.Add(find); buttons.Children.Add(findBackwards); buttons.Children.Add(close); Grid.SetRow(buttons, 2); grid.Children.Add(buttons);
         dialog.Content = grid; close.IsCancel = true;
-        dialog.KeyDown += async (_, e) => { if (e.Key == Key.Enter) { await Search(Keyboard.Modifiers.HasFlag(ModifierKeys.Shift)); e.Handled = true; } };
+        dialog.KeyDown += async (_, e) => { if (e.Key == Key.Enter) { await Search(backwards || Keyboard.Modifiers.HasFlag(ModifierKeys.Shift)); e.Handled = true; } };
         dialog.ContentRendered += (_, _) => input.Focus();
         dialog.ShowDialog();
 
