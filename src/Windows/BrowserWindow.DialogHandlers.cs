@@ -16,23 +16,23 @@ namespace ZalnoNo.Windows;
 
 public sealed partial class BrowserWindow : Window
 {
-    private sealed partial class gq
+    private sealed partial class BookmarksChooser
     {
         internal int FolderIndex(BrowserBookmark bookmark)
         {
             if (bookmark.FolderId != null)
             {
-                return bym._document.BookmarkFolders.FindIndex(folder => folder.Id == bookmark.FolderId);
+                return owner._document.BookmarkFolders.FindIndex(folder => folder.Id == bookmark.FolderId);
             }
             return -1;
         }
 
         internal void SaveAndAnnounce(string message)
         {
-            if (bym.SaveDocument())
+            if (owner.SaveDocument())
             {
-                bym.SetStatus(message);
-                byo(message);
+                owner.SetStatus(message);
+                announce(message);
             }
         }
 
@@ -52,19 +52,19 @@ public sealed partial class BrowserWindow : Window
 
         internal void OnNewFolder(object sender, RoutedEventArgs e)
         {
-            string name = bym.PromptForText("New bookmark folder", "Folder name", "");
+            string name = owner.PromptForText("New bookmark folder", "Folder name", "");
             if (string.IsNullOrWhiteSpace(name))
             {
                 return;
             }
-            if (bym._document.BookmarkFolders.Any(folder => string.Equals(folder.Name, name, StringComparison.OrdinalIgnoreCase)))
+            if (owner._document.BookmarkFolders.Any(folder => string.Equals(folder.Name, name, StringComparison.OrdinalIgnoreCase)))
             {
-                byo("A bookmark folder named " + name + " already exists.");
+                announce("A bookmark folder named " + name + " already exists.");
                 return;
             }
-            bym._document.BookmarkFolders.Add(new BrowserBookmarkFolder { Name = name, Position = bym._document.BookmarkFolders.Count });
+            owner._document.BookmarkFolders.Add(new BrowserBookmarkFolder { Name = name, Position = owner._document.BookmarkFolders.Count });
             SaveAndAnnounce("Bookmark folder " + name + " created.");
-            byp(null);
+            refresh(null);
         }
 
         internal void OnMove(object sender, RoutedEventArgs e)
@@ -72,18 +72,18 @@ public sealed partial class BrowserWindow : Window
             BrowserBookmark bookmark = (saved.SelectedItem as ListBoxItem)?.Tag as BrowserBookmark;
             if (bookmark == null)
             {
-                byo("Select a saved site to move.");
+                announce("Select a saved site to move.");
                 return;
             }
-            string folderId = bym.ChooseBookmarkFolder(bookmark, out bool confirmed);
+            string folderId = owner.ChooseBookmarkFolder(bookmark, out bool confirmed);
             if (!confirmed)
             {
                 return;
             }
-            BrowserBookmarkFolder folder = bym._document.BookmarkFolders.FirstOrDefault(item => item.Id == folderId);
+            BrowserBookmarkFolder folder = owner._document.BookmarkFolders.FirstOrDefault(item => item.Id == folderId);
             bookmark.FolderId = folderId;
             SaveAndAnnounce(bookmark.Title + " moved to " + (folder?.Name ?? "Unfiled") + ".");
-            byp(bookmark);
+            refresh(bookmark);
         }
 
         internal void OnToggleFavorite(object sender, RoutedEventArgs e)
@@ -91,12 +91,12 @@ public sealed partial class BrowserWindow : Window
             BrowserBookmark bookmark = (saved.SelectedItem as ListBoxItem)?.Tag as BrowserBookmark;
             if (bookmark == null)
             {
-                byo("Select a saved site to change its favourite status.");
+                announce("Select a saved site to change its favourite status.");
                 return;
             }
             bookmark.IsFavorite = !bookmark.IsFavorite;
             SaveAndAnnounce(bookmark.Title + " " + (bookmark.IsFavorite ? "added to" : "removed from") + " favourites.");
-            byp(bookmark);
+            refresh(bookmark);
         }
 
         internal void OnLoaded(object sender, RoutedEventArgs e)
@@ -110,7 +110,7 @@ public sealed partial class BrowserWindow : Window
             BrowserBookmark bookmark = (saved.SelectedItem as ListBoxItem)?.Tag as BrowserBookmark;
             if (bookmark != null)
             {
-                bym.AddWebTab(bookmark.Url, true);
+                owner.AddWebTab(bookmark.Url, true);
                 chooser.Close();
             }
         }
@@ -613,10 +613,10 @@ public sealed partial class BrowserWindow : Window
         }
     }
 
-    private sealed partial class hx
+    private sealed partial class DownloadsDialog
     {
         public ListBox downloads;
-        public BrowserWindow ccy;
+        public BrowserWindow owner;
         public Window dialog;
     }
 }

@@ -199,7 +199,7 @@ public sealed partial class BrowserWindow : Window {
           set(password, values.password);
           return 'filled';
         })()
-        """), (JsonSerializerOptions?)null);
+        """));
         return result ?? "no-password";
         } catch {
             return "no-password";
