@@ -1,4 +1,4 @@
 namespace ZalnoNo.Windows;
 
-/// <summary>The outcome of connecting a browser to the homepage: whether it started, and a message.</summary>
+/// <summary>The outcome of connecting to a device from the browser homepage: whether it started, and a message.</summary>
 internal sealed record BrowserHomepageConnectResult(bool Started, string Message);

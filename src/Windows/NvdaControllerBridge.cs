@@ -102,8 +102,7 @@ internal sealed class NvdaControllerBridge
 
     private static bool CheckRunning()
     {
-        var controller = ControllerSaysRunning();
-        return controller ?? AnyNvdaProcessRunning();
+        return ControllerSaysRunning() ?? AnyNvdaProcessRunning();
     }
 
     private static bool? ControllerSaysRunning()

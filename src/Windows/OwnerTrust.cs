@@ -70,8 +70,8 @@ public static class OwnerTrust
 
     public static bool Verify(JsonElement root)
     {
-        var source = root.TryGetProperty("sourceMachineId", out var e) ? e.GetString() : null;
-        var target = root.TryGetProperty("targetMachineId", out var f) ? f.GetString() : null;
+        var source = root.TryGetProperty("sourceMachineId", out var sourceElement) ? sourceElement.GetString() : null;
+        var target = root.TryGetProperty("targetMachineId", out var targetElement) ? targetElement.GetString() : null;
         if (string.IsNullOrWhiteSpace(source) || string.IsNullOrWhiteSpace(target)) return false;
         var key = LoadKey();
         if (key == null ||
@@ -81,7 +81,7 @@ public static class OwnerTrust
             !tsElement.TryGetInt64(out var timestamp))
             return false;
         if (Math.Abs(DateTimeOffset.UtcNow.ToUnixTimeSeconds() - timestamp) > 600) return false;
-        var requestId = root.TryGetProperty("requestId", out var e2) ? e2.GetString() : null;
+        var requestId = root.TryGetProperty("requestId", out var requestIdElement) ? requestIdElement.GetString() : null;
         using var hmac = new HMACSHA256(key);
         var expected = hmac.ComputeHash(System.Text.Encoding.UTF8.GetBytes(
             Message(requestId, source, target, timestamp)));
