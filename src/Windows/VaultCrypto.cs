@@ -91,8 +91,7 @@ public static class VaultCrypto
     public static byte[] PublicBytes(ECDiffieHellman key)
     {
         var q = key.ExportParameters(false).Q;
-        byte[] result = [0x04, .. q.X!, .. q.Y!];
-        return result;
+        return [0x04, .. q.X!, .. q.Y!];
     }
 
     public static byte[] PrivateBytes(ECDiffieHellman key) =>
@@ -233,9 +232,9 @@ public static class VaultCrypto
     private static string Base32(byte[] data, int chars)
     {
         var value = new System.Numerics.BigInteger(data, isUnsigned: true, isBigEndian: true) << (chars * 5 - data.Length * 8);
-        var chars2 = new char[chars];
-        for (var i = chars - 1; i >= 0; i--) { chars2[i] = Crockford[(int)(value & 31)]; value >>= 5; }
-        return new string(chars2);
+        var digits = new char[chars];
+        for (var i = chars - 1; i >= 0; i--) { digits[i] = Crockford[(int)(value & 31)]; value >>= 5; }
+        return new string(digits);
     }
 
     public static string FormatRecoveryKey(byte[] recoveryKey)
@@ -254,7 +253,7 @@ public static class VaultCrypto
         if (cleaned.Length != 56 || cleaned.Any(ch => !Crockford.Contains(ch))) return null;
         System.Numerics.BigInteger value = 0;
         foreach (var ch in cleaned[..52])
-            value = value * KeySize + Crockford.IndexOf(ch);
+            value = value * Crockford.Length + Crockford.IndexOf(ch);
         var bytes = (value >> 4).ToByteArray(isUnsigned: true, isBigEndian: true);
         var key = new byte[KeySize];
         bytes.CopyTo(key, KeySize - bytes.Length);

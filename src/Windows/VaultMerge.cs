@@ -38,9 +38,9 @@ public static class VaultMerge
 			remote["fields"] as JsonObject ?? [], "fields.", skipMeta: false, local, remote, ref localWins, ref history);
 		res["fields"] = fields;
 
-		var m = localWins ? local : remote;
+		var winner = localWins ? local : remote;
 		res["updated"] = Math.Max((long?)local["updated"] ?? 0, (long?)remote["updated"] ?? 0);
-		res["updatedBy"] = (string)m["updatedBy"];
+		res["updatedBy"] = (string)winner["updatedBy"];
 		while (history.Count > HistoryLimit)
 			history.RemoveAt(0);
 		if (history.Count > 0)
@@ -79,14 +79,14 @@ public static class VaultMerge
 			// telling the person about; either choice is the person's to make.
 			var taken = localWins ? lv : rv;
 			var dropped = localWins ? rv : lv;
-			var whoseTookIt = localWins ? remote : local;
+			var droppedSide = localWins ? remote : local;
 
 			history.Add(new JsonObject
 			{
 				["field"] = prefix + f,
 				["value"] = dropped?.DeepClone(),
-				["from"] = (string)whoseTookIt["updatedBy"],
-				["at"] = (long?)whoseTookIt["updated"],
+				["from"] = (string)droppedSide["updatedBy"],
+				["at"] = (long?)droppedSide["updated"],
 			});
 			if (taken != null) target[f] = taken.DeepClone();
 		}
@@ -137,9 +137,9 @@ public static class VaultOfferImport
 				continue;
 			}
 
-			if (item["item"] is not JsonObject fields
-				|| fields["title"] is not JsonValue title || !title.TryGetValue(out string? titleText) || string.IsNullOrWhiteSpace(titleText)
-				|| fields["type"] is not JsonValue type || !type.TryGetValue(out string? typeText) || string.IsNullOrWhiteSpace(typeText))
+			if (item["item"] is not JsonObject offered
+				|| offered["title"] is not JsonValue title || !title.TryGetValue(out string? titleText) || string.IsNullOrWhiteSpace(titleText)
+				|| offered["type"] is not JsonValue type || !type.TryGetValue(out string? typeText) || string.IsNullOrWhiteSpace(typeText))
 			{
 				r.Unreadable++; // readable, but not somewhere to write down a password
 				continue;
@@ -151,29 +151,29 @@ public static class VaultOfferImport
 
 			existing ??= vault.Items();
 
-			var fdup = new JsonObject {
-				["type"] = (string)fields["type"]!,
-				["title"] = (string)fields["title"]!,
-				["fields"] = (fields["fields"] as JsonObject)?.DeepClone() ?? new JsonObject(),
+			var newItem = new JsonObject {
+				["type"] = (string)offered["type"]!,
+				["title"] = (string)offered["title"]!,
+				["fields"] = (offered["fields"] as JsonObject)?.DeepClone() ?? new JsonObject(),
 				["tags"] = new JsonArray { "from-agent", "offered by " + who },
 				["offeredBy"] = who,
 			};
-			if (IsCopyOfSomethingHere(fdup, existing))
+			if (IsCopyOfSomethingHere(newItem, existing))
 			{
 				r.AlreadyThere++;
 				r.Acknowledge.Add(offer.OfferId);
 				continue;
 			}
-			if (VaultImport.MatchingIds(fdup, existing).Count > 0)
-				fdup["note"] = "Offered by " + who + ". An entry for this account was already in your Vault and was left unchanged.";
+			if (VaultImport.MatchingIds(newItem, existing).Count > 0)
+				newItem["note"] = "Offered by " + who + ". An entry for this account was already in your Vault and was left unchanged.";
 
-			var put = vault.AddIfAbsent(fdup, offer.OfferId);
+			var put = vault.AddIfAbsent(newItem, offer.OfferId);
 			if (put is { } p)
 			{
 				r.Puts.Add(p);
-				existing.Add((offer.OfferId, fdup));
+				existing.Add((offer.OfferId, newItem));
 				if (!r.ByAgent.TryGetValue(who, out var t)) r.ByAgent[who] = t = new VaultImportReport.Tally();
-				t.Add(fdup, who);
+				t.Add(newItem, who);
 			}
 			r.Acknowledge.Add(offer.OfferId);
 		}
