@@ -34,7 +34,7 @@ public sealed class AppHealth
         if (string.IsNullOrEmpty((string)_state["install_id"])) { _state["install_id"] = Guid.NewGuid().ToString(); Save(); }
     }
 
-    public string InstallId => (string)_state["install_id"] ?? "";
+    public string InstallId { get { lock (_lock) return (string)_state["install_id"] ?? ""; } }
     public bool Enabled { get { lock (_lock) return (bool?)_state["enabled"] ?? true; }
         set { lock (_lock) { _state["enabled"] = value; if (!value) _state["queue"] = new JsonArray(); Save(); } } }
 

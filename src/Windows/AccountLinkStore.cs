@@ -69,13 +69,14 @@ public static class AccountLinkStore
         System.IO.File.WriteAllText(FilePath, JsonSerializer.Serialize(record, JsonOptions));
     }
 
-    public static void Delete()
+    public static bool Delete()
     {
         try
         {
             if (System.IO.File.Exists(FilePath)) System.IO.File.Delete(FilePath);
+            return true;
         }
-        catch (Exception) { }
+        catch (Exception) { return false; }
     }
 
     public static string NewSecret()

@@ -537,6 +537,10 @@ public sealed partial class BrowserWindow : Window
             {
                 owner.SetStatus("The page changed before the login could be filled. No saved login was filled; choose Passwords again for the current site.");
             }
+            else if (result == "script-failed")
+            {
+                owner.SetStatus("ZalnoNo could not reach this page to fill the login. No saved login was filled; try again when the page has loaded.");
+            }
             else
             {
                 owner.SetStatus(result == "no-password" ? "This page has no password field ZalnoNo can fill." : "This page has no user name field ZalnoNo can fill. The password was not submitted.");
@@ -589,8 +593,8 @@ public sealed partial class BrowserWindow : Window
         {
             if (e.Key == Key.Enter)
             {
-                await FillSelectedAsync();
                 e.Handled = true;
+                await FillSelectedAsync();
             }
             else if (e.Key == Key.Escape)
             {

@@ -332,9 +332,9 @@ public sealed partial class BrowserWindow : Window
         AutomationProperties.SetName(tab, value + ", browser tab");
         AutomationProperties.SetName(browser, value + ", web page");
     }
-    private void GoBack() { if (ActiveBrowser()?.CoreWebView2.CanGoBack == true) ActiveBrowser()!.CoreWebView2.GoBack(); }
-    private void GoForward() { if (ActiveBrowser()?.CoreWebView2.CanGoForward == true) ActiveBrowser()!.CoreWebView2.GoForward(); }
-    private void Reload() { ActiveBrowser()?.CoreWebView2.Reload(); }
+    private void GoBack() { if (ActiveBrowser()?.CoreWebView2?.CanGoBack == true) ActiveBrowser()!.CoreWebView2.GoBack(); }
+    private void GoForward() { if (ActiveBrowser()?.CoreWebView2?.CanGoForward == true) ActiveBrowser()!.CoreWebView2.GoForward(); }
+    private void Reload() { ActiveBrowser()?.CoreWebView2?.Reload(); }
     private void OpenDefaultBrowserSettings() { try { Process.Start(new ProcessStartInfo("ms-settings:defaultapps") { UseShellExecute = true }); SetStatus("Opened Windows Default apps. Choose ZalnoNo Browser there if you want it to open web links by default."); } catch (Exception error) { SetStatus("Windows Default apps could not be opened: " + error.Message); } }
     private void AddBookmark()
     {

@@ -202,7 +202,7 @@ public sealed partial class BrowserWindow : Window {
         """));
         return result ?? "no-password";
         } catch {
-            return "no-password";
+            return "script-failed";
         }
     }
 

@@ -370,7 +370,7 @@ namespace ZalnoNo.Windows
                     UseShellExecute = true, Verb = "runas", WindowStyle = ProcessWindowStyle.Hidden,
                 };
                 using var process = Process.Start(psi);
-                process?.WaitForExit(60000);
+                process?.WaitForExit();
                 return process?.ExitCode == 0;
             }
             catch { return false; }   // cancelled UAC prompt

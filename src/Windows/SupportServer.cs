@@ -31,8 +31,8 @@ public static class SupportServer
             {
                 Scheme = uri.Scheme == "ws" ? "http" : "https"
             };
-            if ((builder.Port == 80 && builder.Scheme == "https") ||
-                (builder.Port == 443 && builder.Scheme == "http")) builder.Port = -1;
+            if ((builder.Port == 80 && builder.Scheme == "http") ||
+                (builder.Port == 443 && builder.Scheme == "https")) builder.Port = -1;
             var path = builder.Path.EndsWith("/ws", StringComparison.Ordinal)
                 ? builder.Path[..^3]
                 : builder.Path.TrimEnd('/');

@@ -178,8 +178,9 @@ public sealed class VaultItemDialog : Window
          chars[i] = alphabet[RandomNumberGenerator.GetInt32(alphabet.Length)];
 
       // Put in a digit and a symbol so common password rules pass.
-      chars[RandomNumberGenerator.GetInt32(chars.Length)] = "23456789"[RandomNumberGenerator.GetInt32(8)];
-      chars[RandomNumberGenerator.GetInt32(chars.Length)] = "!@#$%^&*-_=+?"[RandomNumberGenerator.GetInt32(13)];
+      var digitAt = RandomNumberGenerator.GetInt32(chars.Length);
+      chars[digitAt] = "23456789"[RandomNumberGenerator.GetInt32(8)];
+      chars[(digitAt + 1 + RandomNumberGenerator.GetInt32(chars.Length - 1)) % chars.Length] = "!@#$%^&*-_=+?"[RandomNumberGenerator.GetInt32(13)];
       _password.Password = new string(chars);
       VaultScrub.Remember(_password.Password);
       _live.Text = "New password made: 20 characters, letters, digits and symbols.";

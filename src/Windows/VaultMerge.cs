@@ -231,7 +231,7 @@ public static class VaultScrub
 	{
 		lock (Gate)
 		{
-			foreach (var secret in Secrets)
+			foreach (var secret in Secrets.OrderByDescending(s => s.Length))
 				if (message.Contains(secret, StringComparison.Ordinal))
 					message = message.Replace(secret, "[vault]", StringComparison.Ordinal);
 		}

@@ -36,6 +36,7 @@ public static class ZalnoNoSettingsStore
     public static ZalnoNoSettings Load()
     {
         ZalnoNoSettings settings;
+        var replaceable = true;
         try
         {
             settings = JsonSerializer.Deserialize<ZalnoNoSettings>(File.ReadAllText(FilePath), JsonOptions) ?? new();
@@ -43,11 +44,13 @@ public static class ZalnoNoSettingsStore
         catch (Exception ex) when (ex is IOException or JsonException or UnauthorizedAccessException)
         {
             settings = new();
+            // A file that is there but locked or barred just now is kept: only a missing or damaged one is replaced.
+            replaceable = ex is JsonException or FileNotFoundException or DirectoryNotFoundException;
         }
         if (string.IsNullOrWhiteSpace(settings.MachineId))
         {
             settings.MachineId = Guid.NewGuid().ToString("N");
-            Save(settings);
+            if (replaceable) Save(settings);
         }
         return settings;
     }

@@ -24,6 +24,7 @@ public class SupportServerTests
     [InlineData("ws://localhost:8080", "ws://localhost:8080/ws", "http://localhost:8080/api/v2/links/abcdefghijklmnop/public")]
     [InlineData(" wss://relay.test/base/ws?x=1#y ", "wss://relay.test/base/ws", "https://relay.test/base/api/v2/links/abcdefghijklmnop/public")]
     [InlineData("wss://relay.test/base/", "wss://relay.test/base/", "https://relay.test/base/api/v2/links/abcdefghijklmnop/public")]
+    [InlineData("wss://relay.test:80/ws", "wss://relay.test:80/ws", "https://relay.test:80/api/v2/links/abcdefghijklmnop/public")]
     [InlineData("https://relay.test", null, PublicUrl)]
     [InlineData("relay.test", null, PublicUrl)]
     public void AnOverrideMovesTheRelayAndItsPublicLinks(string value, string? expectedOverride, string expectedUrl)

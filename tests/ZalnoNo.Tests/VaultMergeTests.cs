@@ -70,6 +70,10 @@ public class VaultScrubTests
         VaultScrub.Remember(null);
         Assert.Equal("login [vault] failed: abc, [vault]", VaultScrub.Apply("login hunter22 failed: abc, hunter22"));
         VaultScrub.Forget();
+        VaultScrub.Remember("hunter");
+        VaultScrub.Remember("hunter22");
+        Assert.Equal("login [vault]", VaultScrub.Apply("login hunter22"));
+        VaultScrub.Forget();
         Assert.Equal("login hunter22", VaultScrub.Apply("login hunter22"));
     }
 }

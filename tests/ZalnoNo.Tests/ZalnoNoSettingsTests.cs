@@ -45,6 +45,15 @@ public class ZalnoNoSettingsTests : IDisposable
     }
 
     [Fact]
+    public void ASettingsFileLockedJustNowIsNotReplaced()
+    {
+        ZalnoNoSettingsStore.Save(new ZalnoNoSettings { MachineId = "machine-1" });
+        using (new FileStream(FilePath, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            Assert.NotEqual("machine-1", ZalnoNoSettingsStore.Load().MachineId);
+        Assert.Equal("machine-1", ZalnoNoSettingsStore.Load().MachineId);
+    }
+
+    [Fact]
     public void ASkippedItemStaysSkippedAfterTheSettingsAreLoadedAgain()
     {
         var settings = new ZalnoNoSettings { MachineId = "machine-1" };
